@@ -109,7 +109,7 @@ public partial class InstallPage : Page, IWizardPage
         string args;
         switch (state.Mode)
         {
-            case InstallMode.AlongsideWindows:
+            case InstallMode.DualBoot:
                 scriptName = "install-handoff.ps1";
                 if (state.Rearm)
                 {
@@ -203,7 +203,7 @@ public partial class InstallPage : Page, IWizardPage
             // latest run's notices.
             state.Notices.Clear();
             state.Notices.AddRange(result.Notices);
-            SetProgress(100, state.Mode == InstallMode.AlongsideWindows ? "Ready to restart" : "USB installer ready");
+            SetProgress(100, state.Mode == InstallMode.DualBoot ? "Ready to restart" : "USB installer ready");
             try { File.Delete(scriptPath); } catch { }
             _completed = true;
             Dispatcher.Invoke(() =>
