@@ -19,8 +19,9 @@ namespace ZalriZo.Installer.Services;
 /// </summary>
 public sealed class AutoInstall
 {
-    /// <summary>The one ZalriZo fleet endpoint.</summary>
-    public const string FleetBaseUrl = "https://os.fleet.example";
+    /// <summary>The one ZalriZo fleet endpoint; the ZALRIZO_FLEET_URL setting points it elsewhere.</summary>
+    public static readonly string FleetBaseUrl =
+        Environment.GetEnvironmentVariable("ZALRIZO_FLEET_URL") ?? "https://os.fleet.example";
 
     /// <summary>1 GiB - the size of each part the system image is stored in.</summary>
     private const long PartBytes = 1024L * 1024 * 1024;

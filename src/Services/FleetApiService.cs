@@ -16,9 +16,11 @@ public class FleetApiService
 {
     /// <summary>
     /// Every instance call goes through this base address. Relative download paths are also joined
-    /// to it, and it is recorded in the NodeJson returned on enrollment.
+    /// to it, and it is recorded in the NodeJson returned on enrollment. The ZALRIZO_FLEET_URL
+    /// setting points it elsewhere.
     /// </summary>
-    private const string FleetBaseUrl = "https://fleet.example";
+    private static readonly string FleetBaseUrl =
+        Environment.GetEnvironmentVariable("ZALRIZO_FLEET_URL") ?? "https://fleet.example";
     private readonly HttpClient _http;
 
     public FleetApiService()
