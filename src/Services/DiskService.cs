@@ -424,7 +424,7 @@ public static class DiskService
         return HardwareService.GetTotalRamMb() / 1024;
     }
 
-    private static async Task<OperationResult> RunDiskpartAsync(string script)
+    internal static async Task<OperationResult> RunDiskpartAsync(string script)
     {
         // diskpart only reads a script from a file via /s. The temp file is deleted even if
         // running diskpart throws.
@@ -491,7 +491,7 @@ public static class DiskService
         return extracted;
     }
 
-    private static char? FindFreeDriveLetter()
+    internal static char? FindFreeDriveLetter()
     {
         var used = new HashSet<char>(
             DriveInfo.GetDrives().Select(d => d.Name[0]));

@@ -64,8 +64,19 @@ public partial class CompletePage : Page, IWizardPage
         // Notices come after the fixed steps and use the warning colour.
         foreach (var n in s.Notices) StepsList.Children.Add(Line("• " + n, "WarningBrush"));
 
+        // A security key can be written once this PC is enrolled.
+        BtnKeyWriter.Visibility = string.IsNullOrEmpty(s.NodeId)
+            ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+
         RemoteLogger.Log($"[complete] mode={s.Mode} notices={s.Notices.Count}");
     }
+
+    private void BtnKeyWriter_Click(object sender, RoutedEventArgs e) =>
+        NavigationService.Navigate(new KeyWriterPage
+        {
+            UserId = _wizard!.State.Username,
+            NodeIds = [_wizard.State.NodeId],
+        });
 
     private TextBlock Line(string text, string brush) => new()
     {

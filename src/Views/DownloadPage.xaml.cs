@@ -249,6 +249,7 @@ public partial class DownloadPage : Page, IWizardPage
                     RemoteLogger.AppVersion);
                 PrgDownload.IsIndeterminate = false;
                 state.NodeId = auto.NodeId;
+                state.Username = auto.Username;
                 // Credentials are no longer needed once the computer is registered, so they are
                 // not kept in memory.
                 state.Password = "";
