@@ -6,6 +6,8 @@ namespace ZalriZo.Installer.Views;
 public partial class AccountPage : Page, IWizardPage
 {
     private MainWindow? _wizard;
+    private bool _checked;
+    private bool _checking;
     public AccountPage() => InitializeComponent();
 
     public void SetWizard(MainWindow wizard)
@@ -61,6 +63,65 @@ public partial class AccountPage : Page, IWizardPage
         TxtConfirmPassword.Visibility = create ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         LblRegion.Visibility = create ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         CmbRegion.Visibility = create ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// Stores the page into State and refuses missing or mismatched fields. Signing in and a token
+    /// are checked with the fleet: that returns false at first, and the check calls Advance itself
+    /// when it passes, so the next Validate passes because _checked is set.
+    /// </summary>
+    public bool Validate()
+    {
+        if (_checked) return true;
+        // Stops a second Next click from starting another check while one is already running.
+        if (_checking) return false;
+
+        var s = _wizard!.State;
+        var mode = CurrentMode();
+        s.AuthMode = mode;
+        s.Email = TxtEmail.Text.Trim();
+        s.Username = TxtUsername.Text.Trim();
+        s.Password = TxtPassword.Password;
+        s.EnrollmentToken = TxtToken.Text.Trim();
+        s.Region = (CmbRegion.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "US";
+
+        TxtError.Text =
+            s.Email == "" ? "Enter your e-mail address or user name." :
+            s.Password == "" ? "Enter your password." :
+            mode != "login" && s.Username == "" ? "Choose a user name." :
+            mode != "login" && TxtConfirmPassword.Password != s.Password ? "The passwords do not match." :
+            mode == "token" && s.EnrollmentToken == "" ? "Enter your enrollment token." : "";
+        if (TxtError.Text != "") return false;
+        if (mode == "register") return true;
+
+        _ = CheckAsync(mode, s.Email, s.Password, s.EnrollmentToken);
+        return false;
+    }
+
+    private async Task CheckAsync(string mode, string email, string password, string token)
+    {
+        _checking = true;
+        var wizard = _wizard!;
+        wizard.EnableNext(false);
+        string? error;
+        if (mode == "login")
+        {
+            error = await AutoInstall.CheckCredentialsAsync(email, password);
+        }
+        else
+        {
+            var (ok, tokenError) = await ValidateTokenAsync(token);
+            error = ok ? null : tokenError;
+        }
+        _checking = false;
+        wizard.EnableNext(true);
+        if (error != null)
+        {
+            TxtError.Text = error;
+            return;
+        }
+        _checked = true;
+        wizard.Advance();
     }
 
     private static Task<(bool Ok, string Error)> ValidateTokenAsync(string token) =>
