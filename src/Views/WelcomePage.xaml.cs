@@ -50,8 +50,7 @@ public partial class WelcomePage : Page, IWizardPage
         var (_, freeMb, shrinkableMb) = DiskService.GetLargestNtfsVolumeInfo();
         var shrinkableGb = shrinkableMb / 1024;
         var freeGb = freeMb / 1024;
-        // Threshold is 50 GB shrinkable, while the message shown states 66 GB+.
-        var enoughSpace = shrinkableGb >= 50;
+        var enoughSpace = shrinkableGb >= 66;
         SetStatus(TxtDiskSpace, "Disk Space", enoughSpace,
             enoughSpace ? $"{freeGb}GB free, ~{shrinkableGb}GB shrinkable"
                         : $"{freeGb}GB free (alongside Windows needs 66 GB+ — a USB installer still works)");
