@@ -221,8 +221,9 @@ public static class DiskService
             return result;
         }
 
-        // The print output is not inspected.
-        await RunProcessAsync(sgdisk, $"-p {diskPath}");
+        // sgdisk numbers the new partitions from the first free number, so they are read back from
+        // the print by name.
+        var print = await RunProcessAsync(sgdisk, $"-p {diskPath}");
         result.Success = true;
         // Random placeholders. Only BootUuid is later replaced with the value read back from
         // sgdisk.
@@ -235,14 +236,21 @@ public static class DiskService
         result.SwapUuid     = Guid.NewGuid().ToString();
 
         // Partition numbers (1-indexed)
-        result.BootPartNumber     = 5;  // Boot
-        result.SystemAPartNumber  = 6;  // System A
-        result.SystemBPartNumber  = 7;  // System B
-        result.AppsPartNumber     = 8;  // Packages
-        result.AppDataPartNumber  = 9;  // App Data
-        result.RecoveryPartNumber = 10; // Recovery
-        result.SwapPartNumber     = 11; // Swap
-        result.DataPartNumber     = 12; // Data (takes remainder)
+        result.BootPartNumber     = ParsePartNumberFromSgdiskPrint(print.Output, "ZalriZo Boot");
+        result.SystemAPartNumber  = ParsePartNumberFromSgdiskPrint(print.Output, "ZalriZo System A");
+        result.SystemBPartNumber  = ParsePartNumberFromSgdiskPrint(print.Output, "ZalriZo System B");
+        result.AppsPartNumber     = ParsePartNumberFromSgdiskPrint(print.Output, "ZalriZo Packages");
+        result.AppDataPartNumber  = ParsePartNumberFromSgdiskPrint(print.Output, "ZalriZo App Data");
+        result.RecoveryPartNumber = ParsePartNumberFromSgdiskPrint(print.Output, "ZalriZo Recovery");
+        result.SwapPartNumber     = ParsePartNumberFromSgdiskPrint(print.Output, "ZalriZo Swap");
+        result.DataPartNumber     = ParsePartNumberFromSgdiskPrint(print.Output, "ZalriZo Data"); // takes remainder
+        if (new[] { result.BootPartNumber, result.SystemAPartNumber, result.SystemBPartNumber, result.AppsPartNumber,
+                    result.AppDataPartNumber, result.RecoveryPartNumber, result.SwapPartNumber, result.DataPartNumber }.Contains(0))
+        {
+            result.Success = false;
+            result.Error = "sgdisk did not list every new partition: " + print.Output;
+            return result;
+        }
 
         var infoResult = await RunProcessAsync(sgdisk, $"-i {result.BootPartNumber} {diskPath}");
         // Keeps the random GUID if sgdisk output has no unique GUID line.
@@ -266,11 +274,13 @@ public static class DiskService
         var appsGb    = Math.Max(4, remaining * 25 / 100);
         var appDataGb = Math.Max(4, remaining * 15 / 100);
         long swapMb = swapGb * 1024, appsMb = appsGb * 1024, appdataMb = appDataGb * 1024;
+        // Data gets the rest of remaining, at least 1 GB, so the disk keeps its spare.
+        long dataMb = Math.Max(1, remaining - appsGb - appDataGb) * 1024;
 
         RemoteLogger.Log($"[diskpart] Disk {diskNumber}: {diskSizeGb}GB, swap={swapGb}GB, apps={appsGb}GB, appdata={appDataGb}GB, avail={remaining}GB");
 
-        // clean wipes the whole disk. Created order: 1 ESP, 2 boot 1G, 3 system A 8G, 4 apps, 5 1G
-        // later extended as data, 6 swap, 7 2MB, 8 system B 8G, 9 appdata, 10 recovery 2G.
+        // clean wipes the whole disk. Created order: 1 ESP, 2 boot 1G, 3 system A 8G, 4 apps, 5
+        // data, 6 swap, 7 2MB, 8 system B 8G, 9 appdata, 10 recovery 2G.
         // Partition numbers assigned below depend on this order.
         var script =
             $"select disk {diskNumber}\n" +
@@ -282,13 +292,12 @@ public static class DiskService
             "create partition primary size=1024\n" +
             "create partition primary size=8192\n" +
             $"create partition primary size={appsMb}\n" +
-            "create partition primary size=1024\n" +
+            $"create partition primary size={dataMb}\n" +
             $"create partition primary size={swapMb}\n" +
             "create partition primary size=2\n" +
             "create partition primary size=8192\n" +
             $"create partition primary size={appdataMb}\n" +
-            "create partition primary size=2048\n" +
-            "select partition 5\nextend\n";
+            "create partition primary size=2048\n";
 
         RemoteLogger.Log("[diskpart] Script:\n" + script);
         var r = await RunDiskpartAsync(script);
@@ -302,13 +311,24 @@ public static class DiskService
 
         // Format ESP as FAT32 so UEFI firmware can boot from it.
         RemoteLogger.Log("[diskpart] Formatting ESP as FAT32...");
-        // The ESP needs a drive letter so format.com can target it. The letter is Y, fixed, and
-        // the step fails if Y is already in use.
-        await RunDiskpartAsync($"select disk {diskNumber}\nselect partition 1\nassign letter=Y\n");
-        var espFmt = await RunProcessAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "format.com"), "/FS:FAT32 /Q /V:FREEZEEFI /Y Y:");
-        // The ESP format exit code is only logged. A failed format does not fail partitioning.
+        // The ESP needs a drive letter so format.com can target it: a free one, and the format
+        // runs only once diskpart has given it to the ESP.
+        var espLetter = FindFreeDriveLetter();
+        var assign = espLetter == null ? null
+            : await RunDiskpartAsync($"select disk {diskNumber}\nselect partition 1\nassign letter={espLetter}\n");
+        if (assign?.Success != true)
+        {
+            result.Error = "Could not give the ESP a drive letter to format it as FAT32: " + assign?.Error;
+            return result;
+        }
+        var espFmt = await RunProcessAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "format.com"), $"/FS:FAT32 /Q /V:FREEZEEFI /Y {espLetter}:");
         RemoteLogger.Log($"[format] ESP format exit={espFmt.ExitCode}: {espFmt.Output.Trim()}");
-        await RunDiskpartAsync($"select disk {diskNumber}\nselect partition 1\nremove letter=Y\n");
+        await RunDiskpartAsync($"select disk {diskNumber}\nselect partition 1\nremove letter={espLetter}\n");
+        if (espFmt.ExitCode != 0)
+        {
+            result.Error = "Formatting the ESP as FAT32 failed: " + espFmt.Output.Trim();
+            return result;
+        }
 
         // The listing is only logged and doesn't affect the result.
         var infoResult = await RunDiskpartAsync($"select disk {diskNumber}\nlist partition\n");
@@ -464,10 +484,11 @@ public static class DiskService
         // system copies.
         psi.Environment["PATH"] = dir + ";" + env;
         using var proc = Process.Start(psi)!;
-        // stdout is read to the end before stderr. A tool that fills the stderr pipe first can
-        // block here.
-        var stdout = await proc.StandardOutput.ReadToEndAsync();
-        var stderr = await proc.StandardError.ReadToEndAsync();
+        // Both pipes are read at once, so a tool that fills one of them never blocks.
+        var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+        var stderrTask = proc.StandardError.ReadToEndAsync();
+        var stdout = await stdoutTask;
+        var stderr = await stderrTask;
         await proc.WaitForExitAsync();
         return new ProcessResult { ExitCode = proc.ExitCode, Output = stdout + (string.IsNullOrEmpty(stderr) ? "" : "\n" + stderr) };
     }
@@ -499,6 +520,21 @@ public static class DiskService
         for (char c = 'Z'; c >= 'F'; c--)
             if (!used.Contains(c)) return c;
         return null;
+    }
+
+    /// <summary>
+    /// The number of the partition named <paramref name="name"/> in sgdisk's print, whose rows read
+    /// number, start, end, size and its unit, code, then the name; 0 when no row has that name.
+    /// </summary>
+    private static int ParsePartNumberFromSgdiskPrint(string output, string name)
+    {
+        foreach (var line in output.Split('\n'))
+        {
+            var cols = line.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            if (cols.Length > 6 && string.Join(' ', cols[6..]) == name && int.TryParse(cols[0], out var number))
+                return number;
+        }
+        return 0;
     }
 
     private static string? ParseGuidFromSgdiskInfo(string output)

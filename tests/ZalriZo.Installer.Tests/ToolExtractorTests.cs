@@ -3,6 +3,7 @@ using ZalriZo.Installer.Services;
 namespace ZalriZo.Installer.Tests;
 
 /// <summary>The start: App extracts the embedded tools, lists ToolDir, and cleans it up on exit.</summary>
+[Collection(nameof(ToolExtractor))]
 public class ToolExtractorTests
 {
     [Fact]
