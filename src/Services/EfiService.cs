@@ -15,15 +15,18 @@ public static class EfiService
     public static async Task<EspResult> InstallToEspAsync(InstallerState state)
     {
         var result = new EspResult();
+        // A free letter, so that no volume the user already has is taken for the ESP.
+        var espLetter = DiskService.FindFreeDriveLetter()?.ToString();
+        if (espLetter == null) { result.Error = "Could not mount EFI System Partition"; return result; }
         try
         {
-            const string espLetter = "S";
-            // mountvol /S mounts the ESP of the running system on S:.
+            // mountvol /S mounts the ESP of the running system on the letter.
             var mountResult = await RunAsync(SysPath("mountvol.exe"), espLetter + ": /S");
-            if (mountResult.ExitCode != 0)
+            if (mountResult.ExitCode != 0 && GetSystemPartition() is { } esp)
             {
-                // Fallback: assign the drive letter with diskpart
-                var script = "select disk 0\nselect partition 1\nassign letter=S\n";
+                // Fallback: assign the drive letter with diskpart to the partition Windows marks
+                // as its system partition, the ESP
+                var script = $"select disk {esp.disk}\nselect partition {esp.part}\nassign letter={espLetter}\n";
                 var tmpFile = Path.GetTempFileName();
                 await File.WriteAllTextAsync(tmpFile, script);
                 await RunAsync("diskpart", $"/s \"{tmpFile}\"");
@@ -32,8 +35,8 @@ public static class EfiService
 
             var mountPath = espLetter + ":\\";
             if (!Directory.Exists(mountPath)) { result.Error = "Could not mount EFI System Partition"; return result; }
-            // The serial number fills %%ESP_UUID%% in the GRUB template. It is empty when the
-            // lookup fails.
+            // The serial number, in GRUB's FAT form, fills %%ESP_UUID%% in the GRUB template. It is
+            // empty when the lookup fails.
             result.EspUuid = GetVolumeUuid(mountPath);
 
             var targetDir = Path.Combine(mountPath, "EFI", "zalrizo");
@@ -49,14 +52,18 @@ public static class EfiService
             }
             else
             {
-                // A missing shim still ends in Success = true, with only the Error text set.
-                result.Error = "shimx64.efi not found — Secure Boot may not work";
+                result.Error = "shimx64.efi not found — the ZalriZo boot entry would have nothing to start";
+                return result;
             }
 
-            // A missing grubx64.efi is silently skipped.
             if (File.Exists(grubSrc))
             {
                 File.Copy(grubSrc, Path.Combine(targetDir, "grubx64.efi"), overwrite: true);
+            }
+            else
+            {
+                result.Error = "grubx64.efi not found — shim would have nothing to chain to";
+                return result;
             }
 
             result.Success = true;
@@ -67,8 +74,8 @@ public static class EfiService
         }
         finally
         {
-            // Always unmounts S:, including after the diskpart fallback and on failure.
-            try { await RunAsync(SysPath("mountvol.exe"), "S: /D"); } catch { }
+            // Always unmounts the letter, including after the diskpart fallback and on failure.
+            try { await RunAsync(SysPath("mountvol.exe"), espLetter + ": /D"); } catch { }
         }
         return result;
     }
@@ -86,22 +93,34 @@ public static class EfiService
             var copyResult = RunAsync(SysPath("bcdedit.exe"), "/copy {bootmgr} /d \"ZalriZo\"").GetAwaiter().GetResult();
             if (copyResult.ExitCode != 0)
             {
-                // Fallback: add current bootmgr to the end of displayorder
-                var r = RunAsync(SysPath("bcdedit.exe"), "/set {fwbootmgr} displayorder {bootmgr} /addlast").GetAwaiter().GetResult();
-                return r.ExitCode == 0;
+                // Fallback: add current bootmgr to the end of displayorder. No ZalriZo entry exists
+                // then, so the result is false either way.
+                RunAsync(SysPath("bcdedit.exe"), "/set {fwbootmgr} displayorder {bootmgr} /addlast").GetAwaiter().GetResult();
+                return false;
             }
 
             var bcdGuid = ParseBcdGuid(copyResult.Output);
             if (string.IsNullOrEmpty(bcdGuid)) return false;
 
-            // The device is partition=S:, which only resolves while the ESP is mounted on S:. The
-            // results of these set commands are not checked.
-            RunAsync(SysPath("bcdedit.exe"), $"/set {bcdGuid} device partition=S:").GetAwaiter().GetResult();
-            RunAsync(SysPath("bcdedit.exe"), $"/set {bcdGuid} path \\EFI\\zalrizo\\shimx64.efi").GetAwaiter().GetResult();
+            // The device is the ESP's drive letter, which only resolves while the ESP is mounted, so
+            // it is mounted on a free letter for this set command and unmounted after.
+            var espLetter = DiskService.FindFreeDriveLetter();
+            if (espLetter == null || RunAsync(SysPath("mountvol.exe"), $"{espLetter}: /S").GetAwaiter().GetResult().ExitCode != 0)
+                return false;
+            try
+            {
+                if (RunAsync(SysPath("bcdedit.exe"), $"/set {bcdGuid} device partition={espLetter}:").GetAwaiter().GetResult().ExitCode != 0)
+                    return false;
+            }
+            finally
+            {
+                RunAsync(SysPath("mountvol.exe"), $"{espLetter}: /D").GetAwaiter().GetResult();
+            }
+            if (RunAsync(SysPath("bcdedit.exe"), $"/set {bcdGuid} path \\EFI\\zalrizo\\shimx64.efi").GetAwaiter().GetResult().ExitCode != 0)
+                return false;
             // bootsequence applies to the next boot only. The permanent display order is left
             // alone.
-            RunAsync(SysPath("bcdedit.exe"), $"/set {{fwbootmgr}} bootsequence {bcdGuid}").GetAwaiter().GetResult();
-            return true;
+            return RunAsync(SysPath("bcdedit.exe"), $"/set {{fwbootmgr}} bootsequence {bcdGuid}").GetAwaiter().GetResult().ExitCode == 0;
         }
         catch
         {
@@ -165,11 +184,26 @@ public static class EfiService
         {
             using var searcher = new ManagementObjectSearcher(
                 $"SELECT SerialNumber FROM Win32_Volume WHERE DriveLetter='{mountPath[0]}:'");
+            // GRUB names a FAT volume by its serial number as two groups of four hex digits.
             foreach (ManagementObject v in searcher.Get())
-                return v["SerialNumber"]?.ToString() ?? "";
+                return v["SerialNumber"] is uint sn ? $"{sn >> 16:x4}-{sn & 0xFFFF:x4}" : "";
         }
         catch { }
         return "";
+    }
+
+    /// <summary>Disk and partition number of the running system's ESP; null when none is found.</summary>
+    private static (uint disk, uint part)? GetSystemPartition()
+    {
+        try
+        {
+            using var searcher = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage",
+                "SELECT DiskNumber, PartitionNumber FROM MSFT_Partition WHERE IsSystem = TRUE");
+            foreach (ManagementObject p in searcher.Get())
+                return (Convert.ToUInt32(p["DiskNumber"]), Convert.ToUInt32(p["PartitionNumber"]));
+        }
+        catch { }
+        return null;
     }
 
     private static string? ParseBcdGuid(string output)
@@ -197,8 +231,10 @@ public static class EfiService
             CreateNoWindow         = true
         };
         using var proc = Process.Start(psi)!;
-        var stdout = await proc.StandardOutput.ReadToEndAsync();
-        var stderr = await proc.StandardError.ReadToEndAsync();
+        var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+        var stderrTask = proc.StandardError.ReadToEndAsync();
+        var stdout = await stdoutTask;
+        var stderr = await stderrTask;
         await proc.WaitForExitAsync();
         return new ProcessResult { ExitCode = proc.ExitCode, Output = stdout + stderr };
     }
