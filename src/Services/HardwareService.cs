@@ -41,13 +41,21 @@ public static class HardwareService
     }
 
     /// <summary>
-    /// Returns true if Win32_Tpm reports IsEnabled_InitialValue. If the WMI
-    /// query fails, falls back to the SecureBoot state in the registry.
+    /// Returns the SecureBoot state in the registry, which Windows takes from the firmware. Only
+    /// where that key is missing does Win32_Tpm's IsEnabled_InitialValue stand in, and only if
+    /// that WMI query fails is the registry tried again.
     /// </summary>
     public static bool IsSecureBootEnabled()
     {
-        // The registry is read only when the WMI query throws. A query that succeeds without a
-        // true row returns false without consulting it.
+        try
+        {
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+                @"SYSTEM\CurrentControlSet\Control\SecureBoot\State");
+            if (key != null)
+                return key.GetValue("UEFISecureBootEnabled") is int val && val == 1;
+        }
+        catch { }
+
         try
         {
             using var searcher = new System.Management.ManagementObjectSearcher(
