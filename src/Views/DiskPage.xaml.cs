@@ -101,6 +101,10 @@ public partial class DiskPage : Page, IWizardPage
         {
             SldSize.Visibility = Visibility.Visible;
             TxtSizeLabel.Visibility = Visibility.Visible;
+            TxtProfileHdr.Visibility = Visibility.Visible;
+            RbProfileBare.Visibility = Visibility.Visible;
+            RbProfileBasic.Visibility = Visibility.Visible;
+            RbProfileFull.Visibility = Visibility.Visible;
         }
 
         RefreshDiskList();
@@ -204,7 +208,8 @@ public partial class DiskPage : Page, IWizardPage
         if (_disks == null || LstDisks.SelectedIndex < 0) return;
         var disk = _disks[LstDisks.SelectedIndex];
         var freeze = (int)SldSize.Value;
-        var remaining = (int)(disk.SizeGB - freeze);
+        // Held at 0 for a disk smaller than the slider's 64 GB floor, as a column can't be negative.
+        var remaining = (int)Math.Max(0, disk.SizeGB - freeze);
 
         PartitionPreview.ColumnDefinitions.Clear();
         PartitionPreview.Children.Clear();

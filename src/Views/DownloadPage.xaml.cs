@@ -254,6 +254,8 @@ public partial class DownloadPage : Page, IWizardPage
                 // not kept in memory.
                 state.Password = "";
                 state.Pin = "";
+                // The registered bundle is kept for a retry, which then downloads the payload again.
+                state.AutoBundleDir = bundleDir;
             }
             else
             {
@@ -270,8 +272,6 @@ public partial class DownloadPage : Page, IWizardPage
                 TxtDownloadPct.Text = $"{pct}%";
                 TxtDownloadSize.Text = $"{done / 1048576.0:F0} / {total / 1048576.0:F0} MB";
             }), CancellationToken.None);
-            // Recorded only after the payload download finishes, so later visits reuse only a
-            // complete bundle.
             state.AutoBundleDir = bundleDir;
             RemoteLogger.Log($"[auto] bundle ready: {auto.BundleBytes() / 1048576} MB, " +
                              $"image {auto.ImageVersion}");

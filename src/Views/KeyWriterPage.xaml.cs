@@ -31,6 +31,9 @@ public partial class KeyWriterPage : Page
             if (!_writing) RefreshDrives();
         };
         _refreshTimer.Start();
+        // The poll runs only while the page is shown.
+        Unloaded += (_, _) => _refreshTimer.Stop();
+        Loaded += (_, _) => _refreshTimer.Start();
     }
 
     private void RefreshDrives()

@@ -85,6 +85,7 @@ public partial class WifiPage : Page, IWizardPage
             return;
         }
 
+        ChkSelectAll.IsEnabled = true;
         foreach (var p in _profiles)
         {
             var row = BuildRow(p);
