@@ -131,9 +131,8 @@ public sealed class AutoInstall
                 new StringContent(json, Encoding.UTF8, "application/json"), cts.Token).ConfigureAwait(false);
             var raw = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             // An empty body is parsed as "{}", so the failure branch can still report the HTTP
-            // status code. Clone keeps the element usable after its JsonDocument goes out of
-            // scope.
-            root = JsonDocument.Parse(string.IsNullOrWhiteSpace(raw) ? "{}" : raw).RootElement.Clone();
+            // status code. Clone keeps the element usable after its JsonDocument is disposed.
+            using (var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(raw) ? "{}" : raw)) root = doc.RootElement.Clone();
             if (!resp.IsSuccessStatusCode || !root.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True)
             {
                 // GetString throws if "error" is present but not a string. That exception is then

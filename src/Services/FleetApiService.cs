@@ -143,7 +143,7 @@ public class FleetApiService
                 return new EnrollResult { Success = false, Error = err };
             }
 
-            var doc    = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             var root   = doc.RootElement;
             // A 2xx reply still fails unless ok is present and true.
             if (!root.TryGetProperty("ok", out var okEl) || !okEl.GetBoolean())
@@ -203,7 +203,7 @@ public class FleetApiService
         try
         {
             var json = await _http.GetStringAsync("/api/fleet/images/latest");
-            var doc  = JsonDocument.Parse(json);
+            using var doc  = JsonDocument.Parse(json);
             var root = doc.RootElement;
             return new ImageInfo
             {
@@ -225,7 +225,7 @@ public class FleetApiService
         try
         {
             var json = await _http.GetStringAsync("/api/fleet/recovery/latest");
-            var doc  = JsonDocument.Parse(json);
+            using var doc  = JsonDocument.Parse(json);
             var root = doc.RootElement;
             return new ImageInfo
             {
@@ -249,7 +249,7 @@ public class FleetApiService
         try
         {
             var json = await _http.GetStringAsync("/api/fleet/installer/latest");
-            var doc  = JsonDocument.Parse(json);
+            using var doc  = JsonDocument.Parse(json);
             var root = doc.RootElement;
             return new ImageInfo
             {
@@ -273,7 +273,7 @@ public class FleetApiService
         try
         {
             var json = await _http.GetStringAsync("/api/fleet/kernel/latest");
-            var doc  = JsonDocument.Parse(json);
+            using var doc  = JsonDocument.Parse(json);
             var root = doc.RootElement;
             return new ImageInfo
             {
@@ -356,7 +356,7 @@ public class FleetApiService
     {
         try
         {
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             return doc.RootElement.TryGetProperty("error", out var el) ? el.GetString() : null;
         }
         catch { return null; }
