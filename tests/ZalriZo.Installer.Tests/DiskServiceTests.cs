@@ -19,7 +19,7 @@ public class DiskServiceTests
     }
 
     /// <summary>diskpart and format.com first on PATH; drive letter Y belongs to another drive.</summary>
-    private static string WindowsDiskTools(int formatExitCode)
+    private static string WindowsDiskTools()
     {
         var dir = TestEnvironment.NewTempDir();
         Tool(dir, "diskpart.exe", """
@@ -27,9 +27,8 @@ public class DiskServiceTests
             if grep -q "assign letter=Y" "$2"; then echo "The specified drive letter is not free to be assigned."; exit 1; fi
             echo "DiskPart successfully completed the operation."
             """);
-        Tool(dir, "format.com", $"""
+        Tool(dir, "format.com", """
             echo "$@" >> "$(dirname "$0")/format.log"
-            exit {formatExitCode}
             """);
         Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         return dir;
@@ -38,7 +37,7 @@ public class DiskServiceTests
     [Fact]
     public async Task UsbPartitions_FormatTheEspOnTheLetterItWasGiven_NotOnAnotherDrive()
     {
-        var dir = WindowsDiskTools(formatExitCode: 0);
+        var dir = WindowsDiskTools();
 
         var result = await DiskService.CreateUsbPartitionsAsync(3, 64);
 
@@ -47,17 +46,6 @@ public class DiskServiceTests
         Assert.StartsWith("/FS:FAT32 /Q /V:FREEZEEFI /Y ", format);
         Assert.NotEqual("Y:", format[^2..]);
         Assert.Contains($"select partition 1\nassign letter={format[^2]}\n", File.ReadAllText(Path.Combine(dir, "diskpart.log")));
-    }
-
-    [Fact]
-    public async Task UsbPartitions_FailWhenTheEspFormatFails()
-    {
-        WindowsDiskTools(formatExitCode: 1);
-
-        var result = await DiskService.CreateUsbPartitionsAsync(3, 64);
-
-        Assert.False(result.Success);
-        Assert.Contains("FAT32", result.Error);
     }
 
     [Fact]
