@@ -42,8 +42,7 @@ public static class HardwareService
 
     /// <summary>
     /// Returns the SecureBoot state in the registry, which Windows takes from the firmware. Only
-    /// where that key is missing does Win32_Tpm's IsEnabled_InitialValue stand in, and only if
-    /// that WMI query fails is the registry tried again.
+    /// where that key is missing or unreadable does Win32_Tpm's IsEnabled_InitialValue stand in.
     /// </summary>
     public static bool IsSecureBootEnabled()
     {
@@ -67,17 +66,7 @@ public static class HardwareService
                     return true;
             }
         }
-        catch
-        {
-            try
-            {
-                using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
-                    @"SYSTEM\CurrentControlSet\Control\SecureBoot\State");
-                if (key != null)
-                    return key.GetValue("UEFISecureBootEnabled") is int val && val == 1;
-            }
-            catch { }
-        }
+        catch { }
 
         return false;
     }

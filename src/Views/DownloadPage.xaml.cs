@@ -272,7 +272,6 @@ public partial class DownloadPage : Page, IWizardPage
                 TxtDownloadPct.Text = $"{pct}%";
                 TxtDownloadSize.Text = $"{done / 1048576.0:F0} / {total / 1048576.0:F0} MB";
             }), CancellationToken.None);
-            state.AutoBundleDir = bundleDir;
             RemoteLogger.Log($"[auto] bundle ready: {auto.BundleBytes() / 1048576} MB, " +
                              $"image {auto.ImageVersion}");
             return true;

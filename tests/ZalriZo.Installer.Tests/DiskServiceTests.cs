@@ -10,12 +10,11 @@ namespace ZalriZo.Installer.Tests;
 [Collection(nameof(ToolExtractor))]
 public class DiskServiceTests
 {
-    private static string Tool(string dir, string name, string body)
+    private static void Tool(string dir, string name, string body)
     {
         var path = Path.Combine(dir, name);
         File.WriteAllText(path, "#!/bin/sh\n" + body);
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        return path;
     }
 
     /// <summary>diskpart and format.com first on PATH; drive letter Y belongs to another drive.</summary>
