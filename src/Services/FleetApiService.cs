@@ -25,8 +25,7 @@ public class FleetApiService
 
     public FleetApiService()
     {
-        var handler = new HttpClientHandler();
-        _http = new HttpClient(handler)
+        _http = new HttpClient(new HttpClientHandler())
         {
             BaseAddress = new Uri(FleetBaseUrl),
             Timeout     = TimeSpan.FromMinutes(5),
@@ -98,8 +97,7 @@ public class FleetApiService
     // Shared factory for short interactive calls: 15s timeout.
     public static HttpClient CreateHttpClient()
     {
-        var handler = new HttpClientHandler();
-        return new HttpClient(handler)
+        return new HttpClient(new HttpClientHandler())
         {
             BaseAddress = new Uri(FleetBaseUrl),
             Timeout     = TimeSpan.FromSeconds(15),
@@ -230,10 +228,10 @@ public class FleetApiService
             return new ImageInfo
             {
                 Version     = root.GetProperty("version").GetString() ?? "",
-                Sha256      = root.TryGetProperty("sha256", out var shEl2)
-                                  ? shEl2.GetString() ?? "" : "",
+                Sha256      = root.TryGetProperty("sha256", out var shEl)
+                                  ? shEl.GetString() ?? "" : "",
                 DownloadUrl = root.GetProperty("download_url").GetString() ?? "",
-                SizeBytes   = root.TryGetProperty("size_bytes", out var szEl2) ? szEl2.GetInt64() : 0,
+                SizeBytes   = root.TryGetProperty("size_bytes", out var szEl) ? szEl.GetInt64() : 0,
             };
         }
         catch { return null; }
@@ -254,12 +252,12 @@ public class FleetApiService
             return new ImageInfo
             {
                 Version     = root.GetProperty("version").GetString() ?? "",
-                Sha256      = root.TryGetProperty("sha256", out var shEl4)
-                                  ? shEl4.GetString() ?? "" : "",
+                Sha256      = root.TryGetProperty("sha256", out var shEl)
+                                  ? shEl.GetString() ?? "" : "",
                 DownloadUrl = root.TryGetProperty("url", out var u)
                                   ? u.GetString() ?? ""
                                   : (root.TryGetProperty("download_url", out var du) ? du.GetString() ?? "" : ""),
-                SizeBytes   = root.TryGetProperty("size_bytes", out var szEl3) ? szEl3.GetInt64() : 0,
+                SizeBytes   = root.TryGetProperty("size_bytes", out var szEl) ? szEl.GetInt64() : 0,
             };
         }
         catch { return null; }
@@ -278,10 +276,10 @@ public class FleetApiService
             return new ImageInfo
             {
                 Version     = root.GetProperty("version").GetString() ?? "",
-                Sha256      = root.TryGetProperty("sha256", out var shEl3)
-                                  ? shEl3.GetString() ?? "" : "",
+                Sha256      = root.TryGetProperty("sha256", out var shEl)
+                                  ? shEl.GetString() ?? "" : "",
                 DownloadUrl = root.GetProperty("download_url").GetString() ?? "",
-                SizeBytes   = root.TryGetProperty("size_bytes", out var szEl3) ? szEl3.GetInt64() : 0,
+                SizeBytes   = root.TryGetProperty("size_bytes", out var szEl) ? szEl.GetInt64() : 0,
             };
         }
         catch { return null; }
