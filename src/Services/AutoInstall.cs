@@ -42,7 +42,7 @@ public sealed class AutoInstall
 
     public AutoInstall(string bundleDir) => BundleDir = bundleDir;
 
-    // ---------------------------------------------------------------------------------------- step 2
+    // ------------------------------------------------------------------------------ credential check
 
     /// <summary>
     /// Checks an email/username + password without changing anything at ZalriZo. It does this by
@@ -77,7 +77,7 @@ public sealed class AutoInstall
         }
     }
 
-    // ---------------------------------------------------------------------------------------- step 3
+    // ------------------------------------------------------------------------------------ enrollment
 
     /// <summary>
     /// Takes the node id and user name from a bundle that has already been prepared
@@ -153,10 +153,10 @@ public sealed class AutoInstall
         {
             return root.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() ?? "" : "";
         }
-        var clientCerts = Get("client_cert");
+        var clientCert = Get("client_cert");
         // These five fields are required. ca_cert, region, hostname, username and shadow_hash may
         // be missing and are then written or used as "".
-        if (clientCerts == "" || Get("client_key") == "" || Get("system_token") == "" || Get("apps_token") == "" || Get("node_id") == "")
+        if (clientCert == "" || Get("client_key") == "" || Get("system_token") == "" || Get("apps_token") == "" || Get("node_id") == "")
             throw new Failure("ZalriZo registered this computer but did not send its keys. Try again in a moment.");
 
         NodeId = Get("node_id");
@@ -165,7 +165,7 @@ public sealed class AutoInstall
         // Every text credential is written with LF line endings and UTF-8 without a BOM.
         void WriteText(string name, string text) => File.WriteAllText(Path.Combine(creds, name), text.Replace("\r\n", "\n"),
                                                             new UTF8Encoding(false));
-        WriteText("node.crt", clientCerts);
+        WriteText("node.crt", clientCert);
         WriteText("node.key", Get("client_key"));
         WriteText("ca.crt", Get("ca_cert"));
         WriteText("system_token.enc", Get("system_token"));
@@ -182,7 +182,7 @@ public sealed class AutoInstall
         if (shadow != "") WriteText("shadow_hash", shadow);
 
         // Data-partition unlock artefacts.
-        var (dataKey, saltHex) = AutoCrypto.DeriveDataKey(password, clientCerts);
+        var (dataKey, saltHex) = AutoCrypto.DeriveDataKey(password, clientCert);
         // The derived key is stored as raw bytes. Only data.salt is text, as hex with a trailing
         // newline.
         File.WriteAllBytes(Path.Combine(creds, "data.key"), dataKey);
@@ -239,7 +239,7 @@ public sealed class AutoInstall
     static string Str(JsonElement e, string name)
         => e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() ?? "" : "";
 
-    // ---------------------------------------------------------------------------------------- step 5
+    // -------------------------------------------------------------------------------------- download
 
     /// <summary>
     /// Downloads the system image for this node and lays it out in image\ as parts plus
@@ -364,7 +364,7 @@ public sealed class AutoInstall
         // point at new parts.
         foreach (var f in Directory.EnumerateFiles(dir)) File.Delete(f);
 
-        var parts2 = new List<string>();
+        var newParts = new List<string>();
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         using (var resp = await Http.GetAsync(Abs(url), HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
         {
@@ -391,8 +391,8 @@ public sealed class AutoInstall
                             if (dst is not null) await dst.DisposeAsync().ConfigureAwait(false);
                             // Names are zero-padded to two digits: 00, 01, 02. A 2.5 GiB image
                             // gives three parts, and the last holds 0.5 GiB.
-                            var name = $"{prefix}{parts2.Count:D2}";
-                            parts2.Add(name);
+                            var name = $"{prefix}{newParts.Count:D2}";
+                            newParts.Add(name);
                             dst = new FileStream(Path.Combine(dir, name), FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024);
                             inPart = 0;
                         }
@@ -426,7 +426,7 @@ public sealed class AutoInstall
             foreach (var f in Directory.EnumerateFiles(dir)) File.Delete(f);
             throw new Failure("The download of ZalriZo was damaged (checksum does not match). Try again.");
         }
-        return parts2;
+        return newParts;
     }
 
     /// <summary>Total bytes the assembled bundle occupies.</summary>
