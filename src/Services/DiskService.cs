@@ -33,13 +33,13 @@ public static class DiskService
                 // A disk counts as USB if either the PnP id mentions USB or WMI reports the USB
                 // interface. USB bridges can report another interface, so the PnP id is checked
                 // too.
-                bool isUsbViaPnp = pnpId.Contains("USB", StringComparison.OrdinalIgnoreCase) ||
-                                   iface.Equals("USB", StringComparison.OrdinalIgnoreCase);
-                bool isRemovable = isUsbViaPnp ||
+                bool isUsb = pnpId.Contains("USB", StringComparison.OrdinalIgnoreCase) ||
+                             iface.Equals("USB", StringComparison.OrdinalIgnoreCase);
+                bool isRemovable = isUsb ||
                     mediaType.Contains("Removable", StringComparison.OrdinalIgnoreCase) ||
                     mediaType.Contains("External", StringComparison.OrdinalIgnoreCase);
                 // USB disks always report BusType "USB", even when InterfaceType says otherwise.
-                var busType = isUsbViaPnp ? "USB" : iface;
+                var busType = isUsb ? "USB" : iface;
                 var partStyle = GetPartitionStyle(diskNumber);
                 // Removable disks are never offered for shrinking, so their ShrinkableGB is always
                 // 0.
@@ -143,14 +143,14 @@ public static class DiskService
     {
         try
         {
-            using var scope = new ManagementClass(@"\\.\root\default", "SystemRestore", null);
-            var p = scope.GetMethodParameters("CreateRestorePoint");
+            using var systemRestore = new ManagementClass(@"\\.\root\default", "SystemRestore", null);
+            var p = systemRestore.GetMethodParameters("CreateRestorePoint");
             p["Description"] = description;
             // RestorePointType 0 and EventType 100 are the SystemRestore values for an application
             // install starting.
             p["RestorePointType"] = 0;
             p["EventType"] = 100;
-            scope.InvokeMethod("CreateRestorePoint", p, null);
+            systemRestore.InvokeMethod("CreateRestorePoint", p, null);
         }
         catch { }
     }
