@@ -140,11 +140,11 @@ public static class EfiService
         // inline copy.
         if (stream != null)
         {
-            using var reader = new System.IO.StreamReader(stream);
+            using var reader = new StreamReader(stream);
             return reader.ReadToEnd();
         }
         // Fallback: try external file
-        var path = Services.DiskService.GetBundledToolPath("grub.cfg.template");
+        var path = DiskService.GetBundledToolPath("grub.cfg.template");
         if (File.Exists(path)) return File.ReadAllText(path);
         return GetInlineGrubTemplate();
     }

@@ -111,7 +111,7 @@ public static class HardwareService
             gpu           = GetGpuInfo(),
             network       = GetNetworkInfo(),
         };
-        return JsonSerializer.Serialize(profile, new JsonSerializerOptions { WriteIndented = false });
+        return JsonSerializer.Serialize(profile);
     }
 
     private static object GetSystemInfo()
