@@ -5,7 +5,7 @@ using ZalriZo.Installer.Services;
 
 namespace ZalriZo.Installer;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -73,7 +73,7 @@ public partial class App : System.Windows.Application
         e.Handled = true;
     }
 
-    private static void OnDomainException(object sender, System.UnhandledExceptionEventArgs e)
+    private static void OnDomainException(object sender, UnhandledExceptionEventArgs e)
     {
         if (e.ExceptionObject is Exception ex)
         {

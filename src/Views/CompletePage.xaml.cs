@@ -39,7 +39,7 @@ public partial class CompletePage : Page, IWizardPage
                    $"3. In the installer: Advanced → Install alongside Windows, keep {gb} GB.",
                    "4. Sign in with your ZalriZo account and start the install.",
                    "5. Afterwards a menu at every start offers ZalriZo and Windows."];
-            BtnReboot.Visibility = System.Windows.Visibility.Visible;
+            BtnReboot.Visibility = Visibility.Visible;
         }
         else
         {
@@ -49,14 +49,14 @@ public partial class CompletePage : Page, IWizardPage
                      "2. Start it from the stick (boot menu: often F12, F11, F9 or Esc).",
                      "3. Choose Install ZalriZo and follow the installer.",
                      "4. Sign in with your ZalriZo account there."];
-            BtnReboot.Visibility = System.Windows.Visibility.Collapsed;
+            BtnReboot.Visibility = Visibility.Collapsed;
             TxtFootNote.Text = "Nothing on this computer was changed.";
         }
 
         StepsList.Children.Clear();
         StepsList.Children.Add(new TextBlock
         {
-            Text = "Next steps:", FontSize = 15, FontWeight = System.Windows.FontWeights.SemiBold,
+            Text = "Next steps:", FontSize = 15, FontWeight = FontWeights.SemiBold,
             Foreground = (System.Windows.Media.Brush)FindResource("CyanAccentBrush"),
             Margin = new Thickness(0, 0, 0, 8)
         });
@@ -66,7 +66,7 @@ public partial class CompletePage : Page, IWizardPage
 
         // A security key can be written once this PC is enrolled.
         BtnKeyWriter.Visibility = string.IsNullOrEmpty(s.NodeId)
-            ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+            ? Visibility.Collapsed : Visibility.Visible;
 
         RemoteLogger.Log($"[complete] mode={s.Mode} notices={s.Notices.Count}");
     }

@@ -259,7 +259,6 @@ public partial class DownloadPage : Page, IWizardPage
             }
             else
             {
-                auto = new AutoInstall(bundleDir);
                 await auto.AdoptAsync();
             }
             TxtEnrollStatus.Text = $"This computer is registered to {auto.Username}.";

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using ZalriZo.Installer.Services;
-using ZalriZo.Installer.Views;
 
 namespace ZalriZo.Installer.Views;
 
@@ -10,7 +9,7 @@ namespace ZalriZo.Installer.Views;
 /// Saved WiFi networks. Checkbox list (default = currently
 /// connected), Select-all toggle, count badge.
 ///
-/// On wizard exit, copies the checked profiles into WizardState.SelectedWifiProfiles.
+/// On wizard exit, copies the checked profiles into InstallerState.SelectedWifiProfiles.
 /// </summary>
 public partial class WifiPage : Page, IWizardPage
 {
@@ -87,10 +86,7 @@ public partial class WifiPage : Page, IWizardPage
 
         ChkSelectAll.IsEnabled = true;
         foreach (var p in _profiles)
-        {
-            var row = BuildRow(p);
-            PanelNetworks.Children.Add(row);
-        }
+            PanelNetworks.Children.Add(BuildRow(p));
         UpdateCount();
     }
 
