@@ -26,11 +26,8 @@ public static class EfiService
             {
                 // Fallback: assign the drive letter with diskpart to the partition Windows marks
                 // as its system partition, the ESP
-                var script = $"select disk {esp.disk}\nselect partition {esp.part}\nassign letter={espLetter}\n";
-                var tmpFile = Path.GetTempFileName();
-                await File.WriteAllTextAsync(tmpFile, script);
-                await RunAsync("diskpart", $"/s \"{tmpFile}\"");
-                File.Delete(tmpFile);
+                await DiskService.RunDiskpartAsync(
+                    $"select disk {esp.disk}\nselect partition {esp.part}\nassign letter={espLetter}\n");
             }
 
             var mountPath = espLetter + ":\\";
